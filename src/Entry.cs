@@ -64,15 +64,14 @@ namespace MIRIVO.Bg.PerformanceControlACDC
 			try
 			{
 				// The async check runs on a pool thread and is waited on synchronously, so a
-				// caller's synchronization context cannot deadlock the Wait; faults arrive as
-				// AggregateException.
+				// caller's synchronization context cannot deadlock the wait; GetResult rethrows
+				// the fault itself.
 				Task<bool> checkIsNvidiaTask = Task.Run(async delegate
 				{
 					bool result = await HomeInfoHelper.ChechIfnVidiaAsync();
 					return result;
 				});
-				checkIsNvidiaTask.Wait();
-				return checkIsNvidiaTask.Result;
+				return checkIsNvidiaTask.GetAwaiter().GetResult();
 			}
 			catch (HsaClientException ex)
 			{
@@ -121,10 +120,10 @@ namespace MIRIVO.Bg.PerformanceControlACDC
 				else
 				{
 					// Reaching here means construction failed before Start, so resume and unlock
-					// retry the start; the flag is set first, which means a Start that throws
-					// still counts as started for later events.
-					_dynamicPowerStarted = true;
+					// retry the start; the flag is set once Start returns, so a Start that throws
+					// is retried by later events.
 					_dynamicPowerControl.Start();
+					_dynamicPowerStarted = true;
 				}
 				base.ModernStandbyResume();
 			}
@@ -136,9 +135,8 @@ namespace MIRIVO.Bg.PerformanceControlACDC
 
 		public override void Terminated()
 		{
-			// Unlike the other lifecycle handlers this has no catch, and _dynamicPowerControl is
-			// null when the factory call in the constructor failed.
-			_dynamicPowerControl.Stop();
+			// _dynamicPowerControl is null when the factory call in the constructor failed.
+			_dynamicPowerControl?.Stop();
 			base.Terminated();
 		}
 
@@ -168,8 +166,8 @@ namespace MIRIVO.Bg.PerformanceControlACDC
 				}
 				else
 				{
-					_dynamicPowerStarted = true;
 					_dynamicPowerControl.Start();
+					_dynamicPowerStarted = true;
 				}
 				base.UserUnlock();
 			}
