@@ -66,12 +66,7 @@ namespace MIRIVO.Bg.PerformanceControlACDC
 				// The async check runs on a pool thread and is waited on synchronously, so a
 				// caller's synchronization context cannot deadlock the wait; GetResult rethrows
 				// the fault itself.
-				Task<bool> checkIsNvidiaTask = Task.Run(async delegate
-				{
-					bool result = await HomeInfoHelper.ChechIfnVidiaAsync();
-					return result;
-				});
-				return checkIsNvidiaTask.GetAwaiter().GetResult();
+				return Task.Run(() => HomeInfoHelper.ChechIfnVidiaAsync()).GetAwaiter().GetResult();
 			}
 			catch (HsaClientException ex)
 			{
