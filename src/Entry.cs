@@ -75,9 +75,9 @@ namespace MIRIVO.Bg.PerformanceControlACDC
 				_observer.Publish(CrossModulesObserver.CrossModulesObserverEvent.RpcConnectionFail);
 				return false;
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				BgLoggingHelper.Log($"CheckIsNvidiaGraphic Error = {ex2.Message}", LoggingLevel.Error);
+				BgLoggingHelper.Log($"CheckIsNvidiaGraphic Error = {ex.Message}", LoggingLevel.Error);
 				return false;
 			}
 		}
